@@ -110,7 +110,7 @@ internal sealed class ProcessRegistry
         }
         catch (Exception e) when (e is InvalidOperationException or Win32Exception)
         {
-            // The capture time stands in when the real start time can't be read, so StartedAt is
+            // The capture time stands in when the real start time can't be read, so StartTime is
             // never left unset.
             started = DateTimeOffset.UtcNow;
         }
@@ -120,14 +120,14 @@ internal sealed class ProcessRegistry
         accessDenied |= verification.AccessDenied;
 
         return new ProcessInfo(
-            PID: process.Id,
-            PPID: 0,
-            Name: process.ProcessName,
-            ExecutablePath: path,
-            StartedAt: started,
+            ProcessId: process.Id,
+            ParentProcessId: 0,
+            ImageName: process.ProcessName,
+            ImagePath: path,
+            StartTime: started,
             IsSigned: verification.IsTrusted,
-            IsSuspiciousLocation: IsSuspiciousLocation(path),
-            AccessDenied: accessDenied,
+            IsUnusualLocation: IsSuspiciousLocation(path),
+            IsAccessDenied: accessDenied,
             Publisher: verification.Publisher);
     }
 

@@ -44,6 +44,10 @@ public sealed class SystemWideCaptureSession : IDisposable
             throw new InvalidOperationException("Capture session already started.");
         }
 
+        // A fresh Start begins a new disk-activity baseline, so the last run's write counts don't
+        // come back.
+        _writeCountByPid.Clear();
+
         // The registry is seeded before any session exists, so processes already running have
         // names when their events arrive.
         await Task.Run(_registry.Seed);
