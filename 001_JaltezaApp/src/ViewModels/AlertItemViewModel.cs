@@ -36,7 +36,7 @@ public sealed class AlertItemViewModel : IIpLookupTarget
         {
             AlertSeverity.Critical => "#DC2626",
             AlertSeverity.High => "#EA580C",
-            AlertSeverity.Warning => "#D97706",
+            AlertSeverity.Medium => "#D97706",
             _ => "#6B7280",
         };
         // An alert with no reasons yields an empty string.

@@ -400,8 +400,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     partial void OnSeverityFilterChanged(AlertSeverityFilter value) => AlertsView.Refresh();
 
     /// <summary>
-    /// The "hh" format shows only the hours part, so after 25 hours the display reads 01:00:00.
+    /// Shows the total hours, so after 25 hours the display reads 25:00:00.
     /// </summary>
-    private void UpdateElapsedDisplay() =>
-        ElapsedDisplay = (DateTime.UtcNow - _startedAtUtc).ToString(@"hh\:mm\:ss");
+    private void UpdateElapsedDisplay()
+    {
+        var elapsed = DateTime.UtcNow - _startedAtUtc;
+        ElapsedDisplay = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
+    }
 }
