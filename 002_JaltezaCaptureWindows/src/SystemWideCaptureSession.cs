@@ -225,7 +225,8 @@ public sealed class SystemWideCaptureSession : IDisposable
     private void HandleDnsEvent(TraceEvent data)
     {
         // QueryResults holds semicolon-separated entries; ones that do not parse as an IP address
-        // are skipped.
+        // are skipped. IPv4 answers come as IPv4-mapped IPv6 (::ffff:a.b.c.d) and are kept in plain
+        // IPv4 form, so they match the kernel's daddr; other entries are kept as written.
         var queryName = PayloadString(data, "QueryName") ?? string.Empty;
         var results = PayloadString(data, "QueryResults") ?? string.Empty;
         var resolvedAddresses = results
@@ -235,9 +236,14 @@ public sealed class SystemWideCaptureSession : IDisposable
         foreach (var result in resolvedAddresses)
         {
             var ip = result.Trim();
-            if (!System.Net.IPAddress.TryParse(ip, out _))
+            if (!System.Net.IPAddress.TryParse(ip, out var address))
             {
                 continue;
+            }
+
+            if (address.IsIPv4MappedToIPv6)
+            {
+                ip = address.MapToIPv4().ToString();
             }
 
             // The latest query wins when several names resolve to the same address.
