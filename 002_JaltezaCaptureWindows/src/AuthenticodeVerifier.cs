@@ -28,7 +28,8 @@ namespace Jalteza.Capture.Windows;
 ///      revocation check.
 ///
 ///   3. Results are cached per image path (case-insensitive), so the cost is
-///      paid once per binary, not once per connection.
+///      paid once per binary, not once per connection. A file whose write time
+///      or length has changed since is checked again.
 ///
 /// Everything here FAILS TOWARD "unverified" (<c>IsTrusted == false</c>). The
 /// method never throws: on any verification error, a missing catalog, or an
@@ -74,10 +75,12 @@ internal static class AuthenticodeVerifier
     private static readonly SignatureResult Unverified = new(false, null);
     private static readonly SignatureResult Inaccessible = new(false, null, AccessDenied: true);
     /// <summary>
-    /// The cache is never evicted, so a binary replaced at the same path keeps its first verdict
-    /// for the life of the process.
+    /// A verdict is dropped when the file at its path no longer has the write time and length
+    /// recorded in Stamps, so a binary replaced at the same path is checked again.
     /// </summary>
     private static readonly ConcurrentDictionary<string, SignatureResult> Cache =
+        new(StringComparer.OrdinalIgnoreCase);
+    private static readonly ConcurrentDictionary<string, (DateTime, long)> Stamps =
         new(StringComparer.OrdinalIgnoreCase);
 
     // WINTRUST_ACTION_GENERIC_VERIFY_V2: {00AAC56B-CD44-11d0-8CC2-00C04FC295EE}
@@ -201,7 +204,7 @@ internal static class AuthenticodeVerifier
 
     // ---- Entry point -----------------------------------------------------
 
-    internal static SignatureResult Verify(string path) => Cache.GetOrAdd(path, p =>
+    internal static SignatureResult Verify(string path) => Cache.GetOrAdd(DropIfChanged(path), p =>
     {
         // GetOrAdd may run this factory more than once for the same path under concurrency, so it
         // must stay free of side effects beyond the native calls it frees itself.
@@ -213,7 +216,8 @@ internal static class AuthenticodeVerifier
             // required either way; the flag just lets the caller record why.
             try
             {
-                using FileStream probe = File.OpenRead(p);
+                using FileStream probe = new(p, FileMode.Open, FileAccess.Read,
+                    FileShare.ReadWrite | FileShare.Delete);
             }
             catch (Exception e) when (e is UnauthorizedAccessException or IOException)
             {
@@ -243,6 +247,15 @@ internal static class AuthenticodeVerifier
             return Unverified;
         }
     });
+
+    private static string DropIfChanged(string path)
+    {
+        FileInfo file = new(path);
+        (DateTime, long) stamp = file.Exists ? (file.LastWriteTimeUtc, file.Length) : default;
+        if (Stamps.TryGetValue(path, out var seen) && seen != stamp) Cache.TryRemove(path, out _);
+        Stamps[path] = stamp;
+        return path;
+    }
 
     /// <summary>
     /// Embedded-signature check, entirely silent and offline: UI off, no

@@ -83,9 +83,10 @@ public sealed class SystemWideCaptureSession : IDisposable
 
         // A failure here leaves process, DNS and disk tracking running; listeners are only told
         // through NetworkCaptureUnavailable.
+        TraceEventSession? kernelSession = null;
         try
         {
-            var kernelSession = new TraceEventSession($"Jalteza-Net-{Guid.NewGuid():N}")
+            kernelSession = new TraceEventSession($"Jalteza-Net-{Guid.NewGuid():N}")
             {
                 StopOnDispose = true
             };
@@ -98,6 +99,7 @@ public sealed class SystemWideCaptureSession : IDisposable
         }
         catch (Exception)
         {
+            kernelSession?.Dispose();
             _kernelSession = null;
             NetworkCaptureUnavailable?.Invoke(this, EventArgs.Empty);
         }
