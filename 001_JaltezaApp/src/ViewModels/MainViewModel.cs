@@ -214,8 +214,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // Writes on the UI thread with no catch, unlike AutosaveAsync.
-        File.WriteAllText(dialog.FileName, BuildSessionJson());
+        // Writes on the UI thread; a file that cannot be written is reported, as AutosaveAsync does.
+        try
+        {
+            File.WriteAllText(dialog.FileName, BuildSessionJson());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            MessageBox.Show(
+                "The session could not be exported.\n\n" + ex.Message,
+                "Jalteza",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
     }
 
     public void Dispose() => _session.Dispose();
