@@ -9,10 +9,12 @@ public static class IpAddressClassifier
     {
         // Unparseable input, including host names, counts as public rather than private.
         if (!IPAddress.TryParse(address, out var ip)) return false;
+        if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
 
         if (IPAddress.IsLoopback(ip) ||
             ip.IsIPv6LinkLocal ||
-            ip.IsIPv6SiteLocal)
+            ip.IsIPv6SiteLocal ||
+            ip.IsIPv6UniqueLocal)
         {
             return true;
         }

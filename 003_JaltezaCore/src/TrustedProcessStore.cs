@@ -12,6 +12,7 @@ public sealed class TrustedProcessStore
 {
     private readonly string _filePath;
     private readonly ConcurrentDictionary<string, byte> _trustedPaths;
+    private readonly object _saveLock = new();
 
     public TrustedProcessStore(string? filePath = null)
     {
@@ -66,7 +67,12 @@ public sealed class TrustedProcessStore
                 Directory.CreateDirectory(directory);
             }
 
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(_trustedPaths.Keys.ToArray()));
+            // One save writes at a time, each taking the list as it stands once it holds the lock,
+            // so an older snapshot never lands after a newer one.
+            lock (_saveLock)
+            {
+                File.WriteAllText(_filePath, JsonSerializer.Serialize(_trustedPaths.Keys.ToArray()));
+            }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
