@@ -234,10 +234,10 @@ public sealed class SystemWideCaptureSession : IDisposable
         var resolvedAddresses = results
             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-        var trustedAddresses = new List<string>();
+        var parsedAddresses = new List<string>();
         foreach (var result in resolvedAddresses)
         {
-            var ip = result.Trim();
+            var ip = result;
             if (!System.Net.IPAddress.TryParse(ip, out var address))
             {
                 continue;
@@ -250,12 +250,12 @@ public sealed class SystemWideCaptureSession : IDisposable
 
             // The latest query wins when several names resolve to the same address.
             _hostNamesByAddress[ip] = queryName;
-            trustedAddresses.Add(ip);
+            parsedAddresses.Add(ip);
         }
 
         // Called even with an empty list, for example when the query returned no parseable
         // addresses.
-        _suspicionEngine.RecordDnsResolution(trustedAddresses);
+        _suspicionEngine.RecordDnsResolution(parsedAddresses);
     }
 
     private static string? PayloadString(TraceEvent data, string name)
@@ -280,8 +280,8 @@ public sealed class SystemWideCaptureSession : IDisposable
             // The first payload field whose name contains the requested name is taken, for example
             // "daddr" matching a longer variant.
             var candidate = data.PayloadNames.FirstOrDefault(
-                candidate => candidate.Contains(name, StringComparison.OrdinalIgnoreCase) &&
-                             candidate != name);
+                payloadName => payloadName.Contains(name, StringComparison.OrdinalIgnoreCase) &&
+                               payloadName != name);
             if (candidate is not null)
             {
                 raw = TryPayload(data, candidate);
